@@ -1,0 +1,7 @@
+using FullSlideRemote.Core.Presentation;
+
+namespace FullSlideRemote.Core.PowerPoint;
+
+public sealed partial class PowerPointPresentationBackend : IPresentationBackend
+{
+}
