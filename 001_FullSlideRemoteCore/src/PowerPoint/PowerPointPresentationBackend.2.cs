@@ -4,7 +4,6 @@
  * replace the plain ones.
  */
 using System.Collections.Concurrent;
-using FullSlideRemote.Core.Native;
 using FullSlideRemote.Core.Presentation;
 
 namespace FullSlideRemote.Core.PowerPoint;

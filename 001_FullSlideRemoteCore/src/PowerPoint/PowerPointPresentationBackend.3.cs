@@ -10,11 +10,6 @@ namespace FullSlideRemote.Core.PowerPoint;
 
 public sealed partial class PowerPointPresentationBackend : IPresentationBackend
 {
-    /// <summary>
-    /// Null means no output monitor is recorded.
-    /// </summary>
-    private (int ScreenIndex, int Left, int Top, int Width, int Height)? _outputScreen;
-
     public bool BindTarget(string presentationName)
     {
         lock (_sync)

@@ -15,8 +15,6 @@ namespace FullSlideRemote.Core.PowerPoint;
 
 public sealed partial class PowerPointPresentationBackend : IPresentationBackend
 {
-    private const string PowerPointProgId = "PowerPoint.Application";
-
     public Task<byte[]> GetPreviewAsync(PreviewSlot slot, int targetWidth, CancellationToken cancellationToken)
     {
         // The lock spans lookup and rendering, since BuildPreviewBytesLocked is meant to run while

@@ -13,8 +13,6 @@ namespace FullSlideRemote.Core.PowerPoint;
 
 public sealed partial class PowerPointPresentationBackend : IPresentationBackend
 {
-    private const string PowerPointProgId = "PowerPoint.Application";
-
     private byte[] BuildPreviewBytesLocked(
         dynamic presentation,
         int slideIndex,

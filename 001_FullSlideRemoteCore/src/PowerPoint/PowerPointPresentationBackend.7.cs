@@ -12,14 +12,11 @@ namespace FullSlideRemote.Core.PowerPoint;
 
 public sealed partial class PowerPointPresentationBackend : IPresentationBackend
 {
-    private bool _blackScreen;
-    private DateTimeOffset? _sessionStartedAt;
     /// <summary>
     /// Zero means no slide has been recorded yet, so the first build during a show always differs
     /// from it and starts the slide timer.
     /// </summary>
     private int _lastSlideIndex;
-    public string SourceType { get; }
 
     private PresentationState BuildStateLocked(dynamic app, dynamic? slideShow)
     {

@@ -4,9 +4,7 @@
  * empty string or a fallback, so reading a name, folder or count never throws. The flag fields
  * decide which way each toggle goes.
  */
-using FullSlideRemote.Core.Models;
 using FullSlideRemote.Core.Presentation;
-using FullSlideRemote.Core.Transport;
 using Microsoft.Win32;
 
 namespace FullSlideRemote.Core.PowerPoint;

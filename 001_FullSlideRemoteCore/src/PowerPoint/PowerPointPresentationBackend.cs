@@ -18,13 +18,6 @@ public sealed partial class PowerPointPresentationBackend
     private const int PpSlideShowRunning = 1;
     private const int PpShowTypeSpeaker = 1;
 
-    private bool _blackScreen;
-    private DateTimeOffset? _sessionStartedAt;
-    private int _lastSlideIndex;
-    private bool _mediaPaused;
-    private (int screenIndex, int left, int top, int width, int height)?
-        _outputScreen;
-
     public string SourceType => "powerpoint";
 
     public string CurrentTargetName
