@@ -1,8 +1,10 @@
 /*
- * Starts the remote server on this machine with the simulator as the presentation source, prints
- * what the server reports, and lets the operator approve ("s <id>") or reject ("n <id>") pairing
- * requests from the console. "sair" or the end of input stops the server.
+ * Starts the remote server on this machine with the simulator (or, with the argument "powerpoint",
+ * the PowerPoint backend) as the presentation source, prints what the server reports, and lets
+ * the operator approve ("s <id>") or reject ("n <id>") pairing requests from the console. "sair"
+ * or the end of input stops the server.
  */
+using FullSlideRemote.Core.PowerPoint;
 using FullSlideRemote.Core.Presentation;
 using FullSlideRemote.Core.Remote;
 
@@ -10,7 +12,8 @@ var source = args.Length > 0 ? args[0].Trim().ToLowerInvariant() : "mock";
 IPresentationBackend backend = source switch
 {
     "mock" => new MockPresentationBackend(),
-    _ => throw new ArgumentException("Fonte desconhecida: " + source + ". Use mock.")
+    "powerpoint" => new PowerPointPresentationBackend(),
+    _ => throw new ArgumentException("Fonte desconhecida: " + source + ". Use mock ou powerpoint.")
 };
 
 var provider = new MutablePresentationBackendProvider(backend);

@@ -9,6 +9,7 @@ namespace FullSlideRemote.Core.PowerPoint;
 internal static class ComRuntime
 {
     private const int SOk = 0;
+    private const int MkEUnavailable = unchecked((int)0x800401E3);
 
     [DllImport("ole32.dll", CharSet = CharSet.Unicode)]
     private static extern int CLSIDFromProgID(string progId, out Guid clsid);
@@ -19,8 +20,26 @@ internal static class ComRuntime
         nint reserved,
         [MarshalAs(UnmanagedType.IUnknown)] out object? ppunk);
 
+    /// <summary>
+    /// Off Windows there is no COM: the one instance of the class named like the ProgId, in the
+    /// assembly named by its first part (a stand-in such as stubs/PowerPoint), takes the running
+    /// program's place. Without that class the call fails as it does when the program is closed.
+    /// </summary>
+    private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, object> StandIns = new();
+
     public static object? GetActiveObject(string progId)
     {
+        if (!OperatingSystem.IsWindows())
+        {
+            var type = Type.GetType($"{progId}, {progId.Split('.')[0]}");
+            if (type is null)
+            {
+                Marshal.ThrowExceptionForHR(MkEUnavailable);
+            }
+
+            return StandIns.GetOrAdd(progId, _ => Activator.CreateInstance(type!)!);
+        }
+
         var clsid = Guid.Empty;
         var result = CLSIDFromProgID(progId, out clsid);
         if (result != SOk)
