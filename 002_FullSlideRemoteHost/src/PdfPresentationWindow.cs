@@ -189,7 +189,7 @@ public sealed class PdfPresentationWindow : Window
         CloseRequested?.Invoke(this, EventArgs.Empty);
     }
 
-    private static BitmapImage LoadBitmap(byte[] imageBytes)
+    internal static BitmapImage LoadBitmap(byte[] imageBytes)
     {
         using var stream = new MemoryStream(imageBytes);
         var bitmap = new BitmapImage();
