@@ -2,8 +2,9 @@
  * The host's main window, built in code. It creates the PowerPoint, PDF and simulator backends,
  * the monitor settings and the remote server, lets the operator pick the source and its file,
  * shows the server's URL, pairing QR code, log and operator cues, and asks the operator to approve
- * each phone. A one-second timer pushes presentation changes made on the PC to the phones. Server
- * events arrive on other threads and are handed to the Dispatcher.
+ * each phone. Media sent from the phone plays in a MediaPlaybackWindow on the media monitor. A
+ * one-second timer pushes presentation changes made on the PC, and the position of playing media,
+ * to the phones. Server events arrive on other threads and are handed to the Dispatcher.
  */
 using System.Media;
 using System.Windows;
@@ -12,6 +13,7 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using FullSlideRemote.Core.PowerPoint;
 using FullSlideRemote.Core.Presentation;
+using FullSlideRemote.Core.Protocol;
 using FullSlideRemote.Core.Remote;
 using Microsoft.Win32;
 
@@ -37,6 +39,7 @@ public sealed class MainWindow : Window
     private readonly Image _qrImage = new() { Width = 220, Height = 220, HorizontalAlignment = HorizontalAlignment.Left };
     private readonly TextBlock _cueText = new() { FontSize = 28, FontWeight = FontWeights.Bold, Foreground = Brushes.DarkRed, TextWrapping = TextWrapping.Wrap };
     private readonly ListBox _logList = new() { Height = 180 };
+    private MediaPlaybackWindow? _mediaWindow;
     private string _lastPreviewToken = string.Empty;
     private bool _serverStopped;
 
@@ -81,7 +84,16 @@ public sealed class MainWindow : Window
         _server.StatusChanged += (_, info) => Dispatcher.BeginInvoke(() => ShowServerInfo(info));
         _server.PairingApprovalRequested += (_, e) => Dispatcher.BeginInvoke(() => AskPairingApproval(e.Request));
         _server.OperatorCueReceived += (_, e) => Dispatcher.BeginInvoke(() => ShowOperatorCue(e));
-        _stateTimer.Tick += async (_, _) => await PublishPcChangesAsync();
+        _server.MediaControlRequested += (_, e) => Dispatcher.BeginInvoke(() => HandleMediaCommand(e));
+        _stateTimer.Tick += async (_, _) =>
+        {
+            if (_mediaWindow?.IsPlaying == true)
+            {
+                ReportMediaState();
+            }
+
+            await PublishPcChangesAsync();
+        };
 
         Loaded += async (_, _) =>
         {
@@ -99,6 +111,7 @@ public sealed class MainWindow : Window
 
             e.Cancel = true;
             _stateTimer.Stop();
+            _mediaWindow?.Close();
             await _server.DisposeAsync();
             _serverStopped = true;
             Close();
@@ -158,7 +171,7 @@ public sealed class MainWindow : Window
         _targetText.Text = "Vinculado: " + (string.IsNullOrWhiteSpace(name) ? "nenhum" : name);
     }
 
-    private void ShowServerInfo(FullSlideRemote.Core.Protocol.RemoteServerInfo info)
+    private void ShowServerInfo(RemoteServerInfo info)
     {
         _urlText.Text = info.IsRunning ? info.Url : "Controle remoto desligado";
         _qrImage.Source = string.IsNullOrWhiteSpace(info.PairingPayload)
@@ -197,6 +210,63 @@ public sealed class MainWindow : Window
             SystemSounds.Exclamation.Play();
         }
     }
+
+    /// <summary>
+    /// Play opens the file in a new window on the media monitor and stop closes it; the window
+    /// carries out the rest. The phones hear the outcome after every command.
+    /// </summary>
+    private void HandleMediaCommand(MediaControlEventArgs command)
+    {
+        try
+        {
+            switch (command.Command)
+            {
+                case "play":
+                    CloseMediaWindow();
+                    var window = new MediaPlaybackWindow(command);
+                    window.Ended += (_, _) =>
+                    {
+                        if (_mediaWindow == window)
+                        {
+                            CloseMediaWindow();
+                            ReportMediaState();
+                        }
+                    };
+                    _mediaWindow = window;
+                    window.Play(MonitorDiscovery.Resolve(_monitorSettings.MediaMonitorDeviceName));
+                    break;
+
+                case "stop":
+                    CloseMediaWindow();
+                    break;
+
+                default:
+                    _mediaWindow?.Execute(command);
+                    break;
+            }
+        }
+        catch (Exception ex)
+        {
+            CloseMediaWindow();
+            AddLog("Falha ao reproduzir midia: " + ex.Message);
+        }
+
+        ReportMediaState();
+    }
+
+    private void CloseMediaWindow()
+    {
+        var window = _mediaWindow;
+        _mediaWindow = null;
+        window?.Close();
+    }
+
+    /// <summary>
+    /// With no window open, the idle state that RemoteServerService itself starts from.
+    /// </summary>
+    private void ReportMediaState()
+        => _server.UpdateMediaPlaybackState(_mediaWindow?.BuildState()
+            ?? new MediaPlaybackState(false, string.Empty, string.Empty, string.Empty, false, false, 0d, 0d, 100, 0));
 
     /// <summary>
     /// A page turned on the PC (PDF window keys, a PowerPoint clicker) changes the backend's
