@@ -53,10 +53,14 @@ public sealed class RemoteServerServiceTests
         var token = await running.PairAsync();
 
         Assert.Equal(HttpStatusCode.OK, (await running.Http.GetAsync("/api/state")).StatusCode);
-        // The same device asking again is let in at once with its token.
-        var again = await running.Http.PostAsJsonAsync("/api/auth", new AuthRequest("phone-1"));
-        Assert.Equal(HttpStatusCode.OK, again.StatusCode);
-        Assert.Equal(token, (await again.Content.ReadFromJsonAsync<AuthResponse>())!.Token);
+        // The same device asking again is let in at once with its token, and each success clears
+        // its attempts, so asking more than five times is never blocked.
+        for (var attempt = 1; attempt <= 6; attempt++)
+        {
+            var again = await running.Http.PostAsJsonAsync("/api/auth", new AuthRequest("phone-1"));
+            Assert.Equal(HttpStatusCode.OK, again.StatusCode);
+            Assert.Equal(token, (await again.Content.ReadFromJsonAsync<AuthResponse>())!.Token);
+        }
     }
 
     [Fact]

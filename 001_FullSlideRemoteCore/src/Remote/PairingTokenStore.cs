@@ -33,7 +33,6 @@ public sealed class PairingTokenStore
     private readonly object _sync = new();
     private readonly Dictionary<string, PairingEntry> _requests = new(StringComparer.Ordinal);
     private readonly Dictionary<string, string> _tokensByDevice = new(StringComparer.Ordinal);
-    private readonly HashSet<string> _tokens = new(StringComparer.Ordinal);
 
     public PairingAuthenticationResult BeginAuthentication(string deviceId, string? deviceName, IPAddress? remoteAddress)
     {
@@ -92,7 +91,6 @@ public sealed class PairingTokenStore
 
             entry.Status = "approved";
             entry.Token = NewSecret(32);
-            _tokens.Add(entry.Token);
             _tokensByDevice[entry.Snapshot.DeviceId] = entry.Token;
             request = entry.Snapshot;
             return true;
@@ -129,7 +127,7 @@ public sealed class PairingTokenStore
         var token = authorizationHeader[scheme.Length..].Trim();
         lock (_sync)
         {
-            return _tokens.Contains(token);
+            return _tokensByDevice.ContainsValue(token);
         }
     }
 
@@ -141,7 +139,6 @@ public sealed class PairingTokenStore
         {
             _requests.Clear();
             _tokensByDevice.Clear();
-            _tokens.Clear();
         }
     }
 
