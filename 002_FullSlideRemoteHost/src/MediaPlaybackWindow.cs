@@ -94,8 +94,11 @@ public sealed class MediaPlaybackWindow : Window
 
         Show();
         Activate();
-        _player.Volume = _volumePercent / 100d;
-        _player.Play();
+        if (!_isImage)
+        {
+            _player.Volume = _volumePercent / 100d;
+            _player.Play();
+        }
     }
 
     /// <summary>

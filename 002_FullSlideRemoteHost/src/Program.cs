@@ -11,7 +11,8 @@ public static class Program
     [STAThread]
     public static void Main()
     {
-        var application = new Application();
+        // The PDF and media windows close with the main window.
+        var application = new Application { ShutdownMode = ShutdownMode.OnMainWindowClose };
         application.Run(new MainWindow());
     }
 }
