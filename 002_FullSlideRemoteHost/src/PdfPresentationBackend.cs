@@ -301,7 +301,20 @@ public sealed class PdfPresentationBackend : IPresentationBackend
         // timer.
         _sessionStartedAt ??= DateTimeOffset.UtcNow;
         _pageStartedAt = DateTimeOffset.UtcNow;
-        UpdateWindowLocked(cancellationToken);
+        try
+        {
+            UpdateWindowLocked(cancellationToken);
+        }
+        catch
+        {
+            // A page or monitor that fails ends the session, so the state never reports a
+            // running show with no window.
+            _running = false;
+            _sessionStartedAt = null;
+            CloseWindowLocked();
+            throw;
+        }
+
         return $"Apresentacao PDF iniciada na pagina {_currentIndex}.";
     }
 
@@ -449,20 +462,30 @@ public sealed class PdfPresentationBackend : IPresentationBackend
 
         InvokeOnUiThread(() =>
         {
-            try
+            // The action may run after the caller released _sync, so it takes the lock again, and
+            // a session stopped meanwhile opens no window.
+            lock (_sync)
             {
-                // The window is created on first use and reused afterwards, so repeated updates
-                // only reposition it and swap the image.
-                _window ??= CreateWindow();
-                _window.OpenFullscreen(monitor);
-                _window.SetPageImage(pageBytes, blackScreen);
-            }
-            catch
-            {
-                _running = false;
-                _blackScreen = false;
-                _sessionStartedAt = null;
-                CloseWindowLocked();
+                if (!_running)
+                {
+                    return;
+                }
+
+                try
+                {
+                    // The window is created on first use and reused afterwards, so repeated
+                    // updates only reposition it and swap the image.
+                    _window ??= CreateWindow();
+                    _window.OpenFullscreen(monitor);
+                    _window.SetPageImage(pageBytes, blackScreen);
+                }
+                catch
+                {
+                    _running = false;
+                    _blackScreen = false;
+                    _sessionStartedAt = null;
+                    CloseWindowLocked();
+                }
             }
         });
     }
@@ -833,9 +856,9 @@ public sealed class PdfPresentationBackend : IPresentationBackend
 
     private static string BuildOperatorCueMessage(RemoteActionRequest request)
     {
-        // The switch uses the raw ActionId, so an id that matched only after trimming or
-        // lower-casing gets the generic message.
-        return request.ActionId switch
+        // The id is trimmed and lower-cased as in ExecuteAsync, so every id that passed
+        // IsOperatorCue gets its own message.
+        return (request.ActionId ?? string.Empty).Trim().ToLowerInvariant() switch
         {
             "fundo_musical" => "Aviso de fundo musical enviado ao operador.",
             "cue_entrada" => "Aviso de entrada enviado ao operador.",

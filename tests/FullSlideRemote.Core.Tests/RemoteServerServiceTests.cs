@@ -104,6 +104,23 @@ public sealed class RemoteServerServiceTests
     }
 
     [Fact]
+    public async Task OperatorCuesReachThePcWithThePhonesMessage()
+    {
+        await using var running = await RunningServer.StartAsync();
+        await running.PairAsync();
+        var cues = new List<OperatorCueEventArgs>();
+        running.Server.OperatorCueReceived += (_, cue) => cues.Add(cue);
+
+        await running.Http.PostAsJsonAsync("/api/action/mensagem_operador", new { message = "  sobe o som " });
+        await running.Http.PostAsync("/api/action/cue_entrada", null);
+        await running.Http.PostAsync("/api/action/proximo", null);
+
+        Assert.Equal(
+            [new OperatorCueEventArgs("Alerta", "sobe o som"), new OperatorCueEventArgs("Entrada", "Aviso de entrada enviado ao operador.")],
+            cues);
+    }
+
+    [Fact]
     public async Task ActionOverWebSocketAnswersThenBroadcastsStateAndNextPreview()
     {
         await using var running = await RunningServer.StartAsync();

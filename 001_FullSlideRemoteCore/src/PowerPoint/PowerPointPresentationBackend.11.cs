@@ -124,8 +124,8 @@ public sealed partial class PowerPointPresentationBackend : IPresentationBackend
     private static string BuildOperatorCueMessage(RemoteActionRequest request)
     {
         // For mensagem_operador, non-blank text is trimmed and included in the message; a blank
-        // message falls to the generic alert.
-        return request.ActionId switch
+        // message falls to the generic alert. The id is trimmed and lower-cased as in ExecuteAsync.
+        return (request.ActionId ?? string.Empty).Trim().ToLowerInvariant() switch
         {
             "fundo_musical" => "Aviso de fundo musical enviado ao operador.",
             "cue_entrada" => "Aviso de entrada enviado ao operador.",

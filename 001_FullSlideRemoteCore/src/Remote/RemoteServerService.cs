@@ -1465,7 +1465,9 @@ public sealed class RemoteServerService : IAsyncDisposable
             return;
         }
 
-        var label = request.ActionId switch
+        // The id is trimmed and lower-cased as the backends do, so every cue they accept is raised.
+        var actionId = (request.ActionId ?? string.Empty).Trim().ToLowerInvariant();
+        var label = actionId switch
         {
             "fundo_musical" => "Fundo musical",
             "cue_entrada" => "Entrada",
@@ -1480,7 +1482,7 @@ public sealed class RemoteServerService : IAsyncDisposable
             return;
         }
 
-        var comment = request.ActionId == "mensagem_operador" && !string.IsNullOrWhiteSpace(request.Message)
+        var comment = actionId == "mensagem_operador" && !string.IsNullOrWhiteSpace(request.Message)
             ? request.Message.Trim()
             : result.Message;
 
