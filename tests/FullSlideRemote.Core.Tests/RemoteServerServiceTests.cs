@@ -151,6 +151,41 @@ public sealed class RemoteServerServiceTests
     }
 
     [Fact]
+    public async Task StateStillReachesTheOtherPhonesWhenTheSendingRequestIsAborted()
+    {
+        using var abort = new CancellationTokenSource();
+        await using var running = await RunningServer.StartAsync(beforeAction: async (_, requestAborted) =>
+        {
+            // The phone gives up while its action is on the way, and the action still runs.
+            abort.Cancel();
+            await Task.Delay(TimeSpan.FromSeconds(10), requestAborted).ContinueWith(_ => { });
+        });
+        var token = await running.PairAsync();
+        using var socket = await running.ConnectAsync(token);
+        await RunningServer.ReceiveTypeAsync(socket, "media_playback");
+        await RunningServer.ReceiveAsync(socket);
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => running.Http.PostAsync("/api/action/proximo", null, abort.Token));
+
+        var state = await RunningServer.ReceiveTypeAsync(socket, "presentation_state");
+        Assert.Equal(2, state.GetProperty("state").GetProperty("currentIndex").GetInt32());
+    }
+
+    [Fact]
+    public async Task OverlappingStartsRunOneServerThatStopEnds()
+    {
+        await using var server = new RemoteServerService(new MockPresentationBackend());
+
+        // Each start gets a thread of its own, so the two really overlap.
+        var infos = await Task.WhenAll(Enumerable.Range(0, 2).Select(_ => Task.Factory.StartNew(() => server.StartAsync(), TaskCreationOptions.LongRunning).Unwrap()));
+        await server.StopAsync();
+
+        Assert.Equal(infos[0].Port, infos[1].Port);
+        using var client = new TcpClient();
+        await Assert.ThrowsAnyAsync<SocketException>(() => client.ConnectAsync(IPAddress.Loopback, infos[0].Port));
+    }
+
+    [Fact]
     public async Task PreviewsAreWebp()
     {
         await using var running = await RunningServer.StartAsync();

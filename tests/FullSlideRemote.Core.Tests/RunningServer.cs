@@ -27,9 +27,9 @@ internal sealed class RunningServer : IAsyncDisposable
     public RemoteServerInfo Info { get; }
     public HttpClient Http { get; }
 
-    public static async Task<RunningServer> StartAsync(IPresentationBackend? backend = null)
+    public static async Task<RunningServer> StartAsync(IPresentationBackend? backend = null, Func<string, CancellationToken, Task>? beforeAction = null)
     {
-        var server = new RemoteServerService(new MutablePresentationBackendProvider(backend ?? new MockPresentationBackend()));
+        var server = new RemoteServerService(new MutablePresentationBackendProvider(backend ?? new MockPresentationBackend()), null, beforeAction);
         var info = await server.StartAsync();
         return new RunningServer(server, info);
     }

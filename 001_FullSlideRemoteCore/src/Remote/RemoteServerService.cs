@@ -80,6 +80,7 @@ public sealed class RemoteServerService : IAsyncDisposable
     /// </summary>
     private readonly System.Collections.Concurrent.ConcurrentDictionary<string, DateTimeOffset> _pairingReminderTimes = new(StringComparer.OrdinalIgnoreCase);
     private readonly object _sync = new();
+    private readonly SemaphoreSlim _startLock = new(1, 1);
     /// <summary>
     /// Bumped with Interlocked each time a presentation state goes out. A queued next-slide preview
     /// compares its own number against this value and discards itself once newer state has been
@@ -250,82 +251,101 @@ public sealed class RemoteServerService : IAsyncDisposable
     /// </summary>
     public async Task<RemoteServerInfo> StartAsync(CancellationToken cancellationToken = default)
     {
-        lock (_sync)
+        // Starts run one at a time, so an overlapping start waits and then returns the info of the
+        // host the first one built.
+        await _startLock.WaitAsync(cancellationToken);
+        try
         {
-            if (_host is not null)
+            lock (_sync)
             {
-                return _info;
+                if (_host is not null)
+                {
+                    return _info;
+                }
             }
+
+            // The bounds 8754 and 8774 are passed to PortFinder; the chosen port goes into both the
+            // bind address and the advertised URL.
+            var port = PortFinder.FindAvailablePort(8754, 8774);
+            var hostIp = LocalNetwork.DiscoverLocalIpAddress();
+            // Each new session drops earlier tokens and reminders, so phones must pair again after a
+            // restart.
+            _tokens.Reset();
+            _pairingReminderTimes.Clear();
+
+            var builder = WebApplication.CreateBuilder();
+            var maxUploadBytes = MaxUploadBytes;
+
+            builder.WebHost.UseKestrel(static options =>
+            {
+                options.Limits.MaxRequestBodySize = MaxUploadBytes;
+            });
+
+            // Multipart parsing uses the same 1 GiB body limit. Each section's headers may use up to
+            // 64 × 1024 = 65,536 bytes.
+            builder.Services.Configure<FormOptions>(options =>
+            {
+                options.MultipartBodyLengthLimit = maxUploadBytes;
+                options.MultipartHeadersLengthLimit = 64 * 1024;
+                options.ValueLengthLimit = int.MaxValue;
+            });
+
+            builder.Services.ConfigureHttpJsonOptions(static options =>
+            {
+                options.SerializerOptions.WriteIndented = false;
+            });
+
+            var app = builder.Build();
+            // Binds to every IPv4 interface so other LAN devices can connect. The URL advertised to
+            // phones uses the discovered LAN address instead of 0.0.0.0.
+            app.Urls.Add($"http://0.0.0.0:{port}");
+            // WebSocket support is added before MapEndpoints so /ws can see upgrade requests. The
+            // 20-second keep-alive pings idle sockets.
+            app.UseWebSockets(new WebSocketOptions
+            {
+                KeepAliveInterval = TimeSpan.FromSeconds(20)
+            });
+            MapEndpoints(app);
+            // Info is published only after the app is listening, so the QR payload and discovery never
+            // point at a port that is not yet open.
+            try
+            {
+                await app.StartAsync(cancellationToken);
+            }
+            catch
+            {
+                // An app that failed to start is released here, since no field holds it yet.
+                await app.DisposeAsync();
+                throw;
+            }
+
+            var url = $"http://{hostIp}:{port}";
+            // PairingPayload.Build(url) produces the text that /api/pairing/qr turns into a QR image.
+            var info = new RemoteServerInfo(true, url, "Aprovar no PC", port, PairingPayload.Build(url));
+            // The announcer calls BuildDiscoveryAnnouncement on each send, so every announcement reads
+            // the current info at that moment.
+            var discoveryAnnouncer = new LanDiscoveryAnnouncer(BuildDiscoveryAnnouncement, Log);
+
+            lock (_sync)
+            {
+                _host = app;
+                _info = info;
+                _discoveryAnnouncer = discoveryAnnouncer;
+            }
+
+            // Started only after _info is set, so even the first announcement carries the real URL and
+            // port.
+            discoveryAnnouncer.Start();
+            Log("Controle remoto ativado.");
+            Log("Anuncio LAN inicial enviado.");
+
+            StatusChanged?.Invoke(this, info);
+            return info;
         }
-
-        // The bounds 8754 and 8774 are passed to PortFinder; the chosen port goes into both the
-        // bind address and the advertised URL.
-        var port = PortFinder.FindAvailablePort(8754, 8774);
-        var hostIp = LocalNetwork.DiscoverLocalIpAddress();
-        // Each new session drops earlier tokens and reminders, so phones must pair again after a
-        // restart.
-        _tokens.Reset();
-        _pairingReminderTimes.Clear();
-
-        var builder = WebApplication.CreateBuilder();
-        var maxUploadBytes = MaxUploadBytes;
-
-        builder.WebHost.UseKestrel(static options =>
+        finally
         {
-            options.Limits.MaxRequestBodySize = MaxUploadBytes;
-        });
-
-        // Multipart parsing uses the same 1 GiB body limit. Each section's headers may use up to
-        // 64 × 1024 = 65,536 bytes.
-        builder.Services.Configure<FormOptions>(options =>
-        {
-            options.MultipartBodyLengthLimit = maxUploadBytes;
-            options.MultipartHeadersLengthLimit = 64 * 1024;
-            options.ValueLengthLimit = int.MaxValue;
-        });
-
-        builder.Services.ConfigureHttpJsonOptions(static options =>
-        {
-            options.SerializerOptions.WriteIndented = false;
-        });
-
-        var app = builder.Build();
-        // Binds to every IPv4 interface so other LAN devices can connect. The URL advertised to
-        // phones uses the discovered LAN address instead of 0.0.0.0.
-        app.Urls.Add($"http://0.0.0.0:{port}");
-        // WebSocket support is added before MapEndpoints so /ws can see upgrade requests. The
-        // 20-second keep-alive pings idle sockets.
-        app.UseWebSockets(new WebSocketOptions
-        {
-            KeepAliveInterval = TimeSpan.FromSeconds(20)
-        });
-        MapEndpoints(app);
-        // Info is published only after the app is listening, so the QR payload and discovery never
-        // point at a port that is not yet open.
-        await app.StartAsync(cancellationToken);
-
-        var url = $"http://{hostIp}:{port}";
-        // PairingPayload.Build(url) produces the text that /api/pairing/qr turns into a QR image.
-        var info = new RemoteServerInfo(true, url, "Aprovar no PC", port, PairingPayload.Build(url));
-        // The announcer calls BuildDiscoveryAnnouncement on each send, so every announcement reads
-        // the current info at that moment.
-        var discoveryAnnouncer = new LanDiscoveryAnnouncer(BuildDiscoveryAnnouncement, Log);
-
-        lock (_sync)
-        {
-            _host = app;
-            _info = info;
-            _discoveryAnnouncer = discoveryAnnouncer;
+            _startLock.Release();
         }
-
-        // Started only after _info is set, so even the first announcement carries the real URL and
-        // port.
-        discoveryAnnouncer.Start();
-        Log("Controle remoto ativado.");
-        Log("Anuncio LAN inicial enviado.");
-
-        StatusChanged?.Invoke(this, info);
-        return info;
     }
 
     /// <summary>
@@ -641,8 +661,9 @@ public sealed class RemoteServerService : IAsyncDisposable
             if (result.Ok)
             {
                 // Only successful actions are broadcast. When result.State is null, the broadcast
-                // fetches a fresh state from the backend.
-                await BroadcastPresentationStateAsync(result.State, cancellationToken);
+                // fetches a fresh state from the backend. It goes to every phone, so this request
+                // ending does not cancel it.
+                await BroadcastPresentationStateAsync(result.State, CancellationToken.None);
             }
             return result.Ok ? Results.Ok(result) : Results.BadRequest(result);
         });
@@ -945,7 +966,8 @@ public sealed class RemoteServerService : IAsyncDisposable
         await connection.SendAsync(new RemoteRealtimeServerMessage("command_result", null, null, result), RealtimeJsonOptions, cancellationToken);
         if (result.Ok)
         {
-            await BroadcastPresentationStateAsync(result.State, cancellationToken);
+            // Not cancelled when this phone leaves, since the other phones still need the state.
+            await BroadcastPresentationStateAsync(result.State, CancellationToken.None);
         }
     }
 
