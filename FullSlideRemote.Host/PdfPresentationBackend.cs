@@ -217,8 +217,7 @@ public sealed class PdfPresentationBackend : IPresentationBackend
                 // "ir_slide" gives a prompt text instead, so no page change happens.
                 if (string.IsNullOrWhiteSpace(message))
                 {
-                    var unsupportedState = BuildStateLocked();
-                    return Task.FromResult(new RemoteCommandResult(false, "Acao nao suportada: " + request.ActionId, unsupportedState));
+                    return Task.FromResult(new RemoteCommandResult(false, "Acao nao suportada: " + request.ActionId, BuildStateLocked()));
                 }
 
                 return Task.FromResult(new RemoteCommandResult(true, message, BuildStateLocked()));

@@ -40,8 +40,7 @@ internal static class ComRuntime
             return StandIns.GetOrAdd(progId, _ => Activator.CreateInstance(type!)!);
         }
 
-        var clsid = Guid.Empty;
-        var result = CLSIDFromProgID(progId, out clsid);
+        var result = CLSIDFromProgID(progId, out var clsid);
         if (result != SOk)
         {
             // A failing HRESULT becomes a .NET exception, so the lookup below never runs with an

@@ -36,7 +36,7 @@ public sealed partial class PowerPointPresentationBackend : IPresentationBackend
         {
             var fullName = Convert.ToString(presentation.FullName) ?? string.Empty;
             // A null result, as for a root path, becomes an empty string.
-            var directory = System.IO.Path.GetDirectoryName(fullName);
+            var directory = Path.GetDirectoryName(fullName);
             return directory ?? string.Empty;
         }
         catch
@@ -134,12 +134,12 @@ public sealed partial class PowerPointPresentationBackend : IPresentationBackend
         // The toggle direction comes from this flag, not from reading view.State.
         if (_blackScreen)
         {
-            view.State = 1;
+            view.State = PpSlideShowRunning;
             _blackScreen = false;
             return "Tela preta desativada.";
         }
 
-        view.State = 3;
+        view.State = PpSlideShowBlackScreen;
         _blackScreen = true;
         return "Tela preta ativada.";
     }

@@ -35,7 +35,7 @@ public sealed partial class PowerPointPresentationBackend : IPresentationBackend
         // Present as a full-screen speaker show and disable presenter view so output stays in the configured monitor.
         try
         {
-            slideShowSettings.ShowType = 1;
+            slideShowSettings.ShowType = PpShowTypeSpeaker;
             slideShowSettings.ShowPresenterView = false;
         }
         catch

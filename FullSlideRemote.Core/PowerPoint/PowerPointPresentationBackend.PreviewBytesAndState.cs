@@ -28,7 +28,7 @@ public sealed partial class PowerPointPresentationBackend : IPresentationBackend
 
         // The normalized width drives the key, the lookups, the export and the storage, so every
         // cache layer agrees on one size.
-        var normalizedWidth = global::FullSlideRemote.Core.Presentation.LightweightPreviewRenderer.NormalizePreviewWidth(targetWidth);
+        var normalizedWidth = LightweightPreviewRenderer.NormalizePreviewWidth(targetWidth);
         string cacheKey = BuildPreviewCacheKey(presentation, slideIndex, normalizedWidth);
         if (_previewCache.TryGetValue(cacheKey, out var cached))
         {

@@ -46,7 +46,7 @@ public sealed partial class PowerPointPresentationBackend : IPresentationBackend
             }
             // The flag is true only when the view State reads 3; a failed read returns 1, so it
             // stays false.
-            _blackScreen = slideShow is not null && SafeInt(() => slideShow.View.State, 1) == 3;
+            _blackScreen = slideShow is not null && SafeInt(() => slideShow.View.State, PpSlideShowRunning) == PpSlideShowBlackScreen;
         }
         else
         {
@@ -70,7 +70,7 @@ public sealed partial class PowerPointPresentationBackend : IPresentationBackend
 
         // The key string changes with title, slide, count, slideshow or black-screen status, but
         // not with the timers.
-        var state = new PresentationState(
+        return new PresentationState(
             SourceType,
             "PowerPoint",
             activeTitle,
@@ -88,7 +88,6 @@ public sealed partial class PowerPointPresentationBackend : IPresentationBackend
         {
             SpeakerNotes = ReadSpeakerNotes(presentation, slide)
         };
-        return state;
     }
 
     private PresentationState BuildDisconnectedState(string status)

@@ -274,8 +274,6 @@ public sealed class RemoteServerService : IAsyncDisposable
             _pairingReminderTimes.Clear();
 
             var builder = WebApplication.CreateBuilder();
-            var maxUploadBytes = MaxUploadBytes;
-
             builder.WebHost.UseKestrel(static options =>
             {
                 options.Limits.MaxRequestBodySize = MaxUploadBytes;
@@ -285,7 +283,7 @@ public sealed class RemoteServerService : IAsyncDisposable
             // 64 × 1024 = 65,536 bytes.
             builder.Services.Configure<FormOptions>(options =>
             {
-                options.MultipartBodyLengthLimit = maxUploadBytes;
+                options.MultipartBodyLengthLimit = MaxUploadBytes;
                 options.MultipartHeadersLengthLimit = 64 * 1024;
                 options.ValueLengthLimit = int.MaxValue;
             });
@@ -1039,8 +1037,8 @@ public sealed class RemoteServerService : IAsyncDisposable
 
         try
         {
-            var raw = await _backendProvider.Current.GetPreviewAsync(previewIndex, 480, cancellationToken);
-            var preview = NormalizePreviewBytes(raw, 480);
+            var raw = await _backendProvider.Current.GetPreviewAsync(previewIndex, LightweightPreviewRenderer.PreviewWidth, cancellationToken);
+            var preview = NormalizePreviewBytes(raw, LightweightPreviewRenderer.PreviewWidth);
             return new RemoteRealtimeServerMessage(
                 "presentation_state",
                 state,
@@ -1283,7 +1281,7 @@ public sealed class RemoteServerService : IAsyncDisposable
     {
         if (!int.TryParse(rawWidth, out var width))
         {
-            return 480;
+            return LightweightPreviewRenderer.PreviewWidth;
         }
 
         return LightweightPreviewRenderer.NormalizePreviewWidth(width);
