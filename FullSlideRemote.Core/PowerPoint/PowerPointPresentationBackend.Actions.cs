@@ -63,7 +63,7 @@ public sealed partial class PowerPointPresentationBackend : IPresentationBackend
                 }
 
                 dynamic view = target.View;
-                dynamic message;
+                string message;
 
                 switch (action)
                 {

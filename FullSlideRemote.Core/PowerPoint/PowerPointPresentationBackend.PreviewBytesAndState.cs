@@ -35,8 +35,8 @@ public sealed partial class PowerPointPresentationBackend : IPresentationBackend
             return cached;
         }
 
-        dynamic sourcePresentation = BuildPresentationCacheId(presentation);
-        if (LightweightPreviewRenderer.TryReadPersistent(sourcePresentation, slideIndex, normalizedWidth, out byte[] persistedBytes))
+        string presentationCacheId = BuildPresentationCacheId(presentation);
+        if (LightweightPreviewRenderer.TryReadPersistent(presentationCacheId, slideIndex, normalizedWidth, out byte[] persistedBytes))
         {
             // A persisted hit is copied into memory so the next request skips the disk read.
             CachePreviewLocked(cacheKey, persistedBytes);
@@ -46,7 +46,7 @@ public sealed partial class PowerPointPresentationBackend : IPresentationBackend
         var previewSource = ExportSlidePreview(presentation, slideIndex, normalizedWidth);
         var bytes = LightweightPreviewRenderer.ToWebp(previewSource, normalizedWidth);
         CachePreviewLocked(cacheKey, bytes);
-        LightweightPreviewRenderer.WritePersistent(sourcePresentation, slideIndex, normalizedWidth, bytes);
+        LightweightPreviewRenderer.WritePersistent(presentationCacheId, slideIndex, normalizedWidth, bytes);
         return bytes;
     }
 

@@ -23,7 +23,7 @@ public sealed partial class PowerPointPresentationBackend : IPresentationBackend
 
                 foreach (dynamic presentation in EnumerateComCollection(app.Presentations))
                 {
-                    dynamic presentationName = Convert.ToString(presentation.Name) ?? string.Empty;
+                    string presentationName = Convert.ToString(presentation.Name) ?? string.Empty;
                     // Entries with blank names are skipped because they cannot serve as keys.
                     if (string.IsNullOrWhiteSpace(presentationName))
                     {
@@ -42,7 +42,7 @@ public sealed partial class PowerPointPresentationBackend : IPresentationBackend
                 // SlideShowActive true.
                 foreach (dynamic window in EnumerateComCollection(app.SlideShowWindows))
                 {
-                    dynamic presentationName = TryGetPresentationName(window);
+                    string presentationName = TryGetPresentationName(window);
                     if (string.IsNullOrWhiteSpace(presentationName))
                     {
                         continue;
